@@ -54,7 +54,8 @@ namespace ConvertIM3
 			//verify /o value, or build from input file name
 			if (string.IsNullOrWhiteSpace(OutDir))
 				OutDir = Path.GetDirectoryName(InFileSpec);
-			if (!Directory.Exists(OutDir))
+			// An input named without a folder gives an empty OutDir: the current folder.
+			if (OutDir.Length > 0 && !Directory.Exists(OutDir))
 				throw new ApplicationException("Output directory does not exist: " + OutDir);
 
 			//build output file name
