@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using XPath = IM3Tools_Common.AppMain;
+using CommonMain = IM3Tools_Common.AppMain;
 
 namespace ConvertIM3
 {
@@ -19,15 +19,15 @@ namespace ConvertIM3
 			if (_args.Length < 2)
 				abortApp(null, 3);
 			// First two arguments are positional: input file, then output kind.
-			XPath.InFileSpec = _args[0];
+			CommonMain.InFileSpec = _args[0];
 			//determine the specified output file format
 			switch (_args[1].ToUpper())
 			{
-				case "IM3": XPath.OutputFileFormat = XPath.FileFormat.IM3; break;
-				case "XML": XPath.OutputFileFormat = XPath.FileFormat.XML; break;
+				case "IM3": CommonMain.OutputFileFormat = CommonMain.FileFormat.IM3; break;
+				case "XML": CommonMain.OutputFileFormat = CommonMain.FileFormat.XML; break;
 				// DAT is not an output file format; it selects a raw fragment and leaves the
 				// output format NONE.
-				case "DAT": XPath.FragFileFormat   = XPath.XPathDataFormat.DAT; break;
+				case "DAT": CommonMain.FragFileFormat   = CommonMain.XPathDataFormat.DAT; break;
 				default:	abortApp("Invalid parameter: " + _args[1], 3);  break;
 			}
 			//parse the remaining command options
@@ -39,21 +39,21 @@ namespace ConvertIM3
 				switch (value)
 				{
 				case "o":
-					XPath.OutDir = arg;
+					CommonMain.OutDir = arg;
 					value = null;
 					break;
 				case "t":
-					if (!int.TryParse(arg, out XPath.MaxXmlDataLength)
-						|| XPath.MaxXmlDataLength < 0)
+					if (!int.TryParse(arg, out CommonMain.MaxXmlDataLength)
+						|| CommonMain.MaxXmlDataLength < 0)
 						abortApp(string.Format("Invalid value {0} for /t", arg), 3);
 					value = null;
 					break;
 				case "x":
-					XPath.XPathExpression = arg;
+					CommonMain.XPathExpression = arg;
 					value = null;
 					break;
 				case "i":
-					XPath.InjectFileSpec = arg;
+					CommonMain.InjectFileSpec = arg;
 					value = null;
 					break;
 				case null:
@@ -82,36 +82,36 @@ namespace ConvertIM3
 				abortApp(string.Format("Missing value for parameter: -{0}", value), 3);
 			}
 
-			//when /x is used without /i, output to XML becomes an XPath target
-			if (!string.IsNullOrWhiteSpace(XPath.XPathExpression))
+			//when /x is used without /i, output to XML becomes an CommonMain target
+			if (!string.IsNullOrWhiteSpace(CommonMain.XPathExpression))
 			{
-				if (string.IsNullOrWhiteSpace(XPath.InjectFileSpec))
+				if (string.IsNullOrWhiteSpace(CommonMain.InjectFileSpec))
 				{
 					// XML output with /x and no /i is really an XML fragment extraction, so the
 					// output format becomes NONE.
-					if (XPath.OutputFileFormat.Equals(XPath.FileFormat.XML))
+					if (CommonMain.OutputFileFormat.Equals(CommonMain.FileFormat.XML))
 					{
-						XPath.FragFileFormat   = XPath.XPathDataFormat.XML;
-						XPath.OutputFileFormat = XPath.FileFormat.NONE;
+						CommonMain.FragFileFormat   = CommonMain.XPathDataFormat.XML;
+						CommonMain.OutputFileFormat = CommonMain.FileFormat.NONE;
 					}
 				}
 				else
 				{
 					//determine data format of injected fragment file, if any
-					switch (Path.GetExtension(XPath.InjectFileSpec).ToLower())
+					switch (Path.GetExtension(CommonMain.InjectFileSpec).ToLower())
 					{
-					case ".dat":	XPath.FragFileFormat = XPath.XPathDataFormat.DAT; break;
-					case ".xml":	XPath.FragFileFormat = XPath.XPathDataFormat.XML; break;
+					case ".dat":	CommonMain.FragFileFormat = CommonMain.XPathDataFormat.DAT; break;
+					case ".xml":	CommonMain.FragFileFormat = CommonMain.XPathDataFormat.XML; break;
 					default:		throw new ApplicationException(string.Format(
 										"unrecognized file format '{0}' for inject data file: {1}",
-										Path.GetExtension(XPath.InjectFileSpec).ToLower(), XPath.InjectFileSpec));
+										Path.GetExtension(CommonMain.InjectFileSpec).ToLower(), CommonMain.InjectFileSpec));
 					}
 				}
 			}
 			//validate impact of specified options
-			if (XPath.MaxXmlDataLength < int.MaxValue && XPath.OutputFileFormat != XPath.FileFormat.XML)
+			if (CommonMain.MaxXmlDataLength < int.MaxValue && CommonMain.OutputFileFormat != CommonMain.FileFormat.XML)
 				abortApp("Parameter /t is supported only for XML output.", 3);
-			if (!string.IsNullOrWhiteSpace(XPath.InjectFileSpec) && XPath.OutputFileFormat == XPath.FileFormat.NONE)
+			if (!string.IsNullOrWhiteSpace(CommonMain.InjectFileSpec) && CommonMain.OutputFileFormat == CommonMain.FileFormat.NONE)
 				abortApp("Parameter /i is supported only for IM3 or XML output.", 3);
 		}
 	}
