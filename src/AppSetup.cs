@@ -32,7 +32,7 @@ namespace ConvertIM3
 			}
 			//parse the remaining command options
 			string value = null;
-			for (int i = 2, limit = _args.Length; i < limit; i++)
+			for (int i = 2; i < _args.Length; i++)
 			{
 				string arg = _args[i];
 				// A non-null value means the previous switch is still waiting for its argument.
