@@ -82,7 +82,7 @@ namespace ConvertIM3
 				abortApp(string.Format("Missing value for parameter: -{0}", value), 3);
 			}
 
-			//when /x is used without /i, output to XML becomes an CommonMain target
+			//when /x is used without /i, output to XML becomes an XPath target
 			if (!string.IsNullOrWhiteSpace(CommonMain.XPathExpression))
 			{
 				if (string.IsNullOrWhiteSpace(CommonMain.InjectFileSpec))
